@@ -28,6 +28,7 @@ namespace BtMinersInTray
         private readonly Dictionary<ProfitabilityGroup, ToolStripMenuItem> GroupMenuItems = new Dictionary<ProfitabilityGroup, ToolStripMenuItem>();
         private IProfitabilityAccessor ProfitAccessor;
         private bool _stealth;
+        private bool _restoring;
 
         public MinerStatus(string[] args)
         {
@@ -204,7 +205,7 @@ namespace BtMinersInTray
 
         private void MinerKeepAliveHit(Miner sender, KeepAliveHitEventArgs e)
         {
-            AsyncWriter.WriteTextAsync(String.Format("Keep-alive condition {0} hit, restarting the miner.", e.Condition), sender.Id);
+            AsyncWriter.WriteTextAsync(String.Format("Keep-alive condition {0} hit.", e.Condition), sender.Id);
         }
 
         private void ListenerMessageReceived(object sender, NamedPipeListenerMessageReceivedEventArgs<InternalEvents> e)
@@ -225,9 +226,14 @@ namespace BtMinersInTray
         {
             _stealth = false;
             TrayIcon.Visible = true;
+            _restoring = true;
             Show();
-            WindowState = FormWindowState.Normal;
-            Activate();
+            BeginInvoke(new Action(() =>
+            {
+                WindowState = FormWindowState.Normal;
+                _restoring = false;
+                Activate();
+            }));
         }
 
         protected override void SetVisibleCore(bool value)
@@ -237,7 +243,7 @@ namespace BtMinersInTray
 
         private void MinerStatusResize(object sender, EventArgs e)
         {
-            if (WindowState == FormWindowState.Minimized)
+            if (WindowState == FormWindowState.Minimized && !_restoring)
                 Hide();
         }
 

@@ -47,13 +47,11 @@ namespace BtMinersInTray.Tests
             Assert.True(miner.IsRunning);
             using (Process sleep = Process.Start(sleeper, "2"))
             {
-                miner.CheckStatus();
-                Assert.True(miner.SuspendedByWatcher);
+                Assert.True(TestWriter.WaitFor(() => miner.SuspendedByWatcher, 1500, miner.CheckStatus));
                 Assert.False(miner.IsRunning);
                 sleep.WaitForExit();
             }
-            miner.CheckStatus();
-            Assert.True(miner.IsRunning);
+            Assert.True(TestWriter.WaitFor(() => miner.IsRunning, 1500, miner.CheckStatus));
             Assert.Equal(new List<ActionType> { ActionType.Stop, ActionType.Start }, actions);
             Assert.True(writer.Has("Miner suspended by a watcher.", EntryType.Watcher));
 
@@ -93,15 +91,13 @@ namespace BtMinersInTray.Tests
             Miner miner = NewMiner(writer, "1 M", "<priority>BelowNormal</priority><watcher condition='runningapplication' action='changepriority'>" +
                 "<conditionParams><process>btprioritysleep</process></conditionParams><actionParams><priority>Idle</priority></actionParams></watcher>");
             miner.Start();
-            using (Process sleep = Process.Start(sleeper, "1"))
+            using (Process sleep = Process.Start(sleeper, "2"))
             {
-                miner.CheckStatus();
+                Assert.True(TestWriter.WaitFor(() => writer.Has("Priority changed by a watcher to Idle", EntryType.Watcher), 1500, miner.CheckStatus));
                 sleep.WaitForExit();
             }
-            miner.CheckStatus();
+            Assert.True(TestWriter.WaitFor(() => writer.Has("Priority reset to BelowNormal", EntryType.Watcher), 1500, miner.CheckStatus));
             miner.Stop(false, true);
-            Assert.True(writer.Has("Priority changed by a watcher to Idle", EntryType.Watcher));
-            Assert.True(writer.Has("Priority reset to BelowNormal", EntryType.Watcher));
         }
 
         [Fact]
