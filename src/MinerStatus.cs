@@ -220,7 +220,9 @@ namespace BtMinersInTray
         }
 
         /// <summary>
-        /// Shows the window and the tray icon, also after a start in stealth mode.
+        /// Shows the window and the tray icon, also after a start in stealth mode. The window is
+        /// restored once it is shown; until then a minimised state seen while it maps again does
+        /// not hide it anew.
         /// </summary>
         internal void ShowWindow()
         {
