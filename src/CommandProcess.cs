@@ -171,6 +171,12 @@ namespace BtMinersInTray
                         StdErrReader.Dispose();
                     }
                 }
+
+                if (_handle != IntPtr.Zero)
+                {
+                    NativeMethods.CloseHandle(_handle);
+                    _handle = IntPtr.Zero;
+                }
                 _disposed = true;
             }
         }
@@ -328,7 +334,15 @@ namespace BtMinersInTray
 
                     _handle = processInfo.hProcess;
                     _id = processInfo.dwProcessId;
+                    // The process handle is kept until Dispose; the thread handle is not used.
+                    NativeMethods.CloseHandle(processInfo.hThread);
                 }
+
+                // The child holds its own copies of its pipe ends, so the pipes end when it does.
+                if (startInfo.RedirectStandardOutput)
+                    startupInfo.hStdOutput.Close();
+                if (startInfo.RedirectStandardError)
+                    startupInfo.hStdError.Close();
             }
 
             if (!retVal)
@@ -341,7 +355,15 @@ namespace BtMinersInTray
                 throw new Win32Exception(errorCode);
             }
 
-            EncapsulatedProcess = Process.GetProcessById(processInfo.dwProcessId);
+            // A program that has already ended can no longer be looked up; the start then fails.
+            try
+            {
+                EncapsulatedProcess = Process.GetProcessById(processInfo.dwProcessId);
+            }
+            catch (ArgumentException)
+            {
+                EncapsulatedProcess = null;
+            }
 
             return (EncapsulatedProcess != null);
         }

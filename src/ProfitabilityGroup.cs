@@ -9,7 +9,7 @@ namespace BtMinersInTray
     /// <summary>
     /// Holds two or more miners, of which only one is meant to run. On each profitability refresh,
     /// while any member is running or suspended by a watcher, the member with the highest ratio
-    /// plus bias is started and the one running is stopped.
+    /// plus bias is started and the one running or suspended is stopped.
     /// </summary>
     public class ProfitabilityGroup : IDisposable
     {
@@ -106,9 +106,10 @@ namespace BtMinersInTray
 
         public void StartOneInGroup()
         {
-            // SingleOrDefault throws if more than one member is running, so the group relies on at
-            // most one running at a time.
-            Miner bestRunningMiner = ReferencedMiners.Keys.SingleOrDefault(miner => miner.IsRunning);
+            // A member suspended by a watcher counts as running, so that it is not left to resume
+            // beside the one started here. SingleOrDefault throws if more than one member matches,
+            // so the group relies on at most one at a time.
+            Miner bestRunningMiner = ReferencedMiners.Keys.SingleOrDefault(miner => miner.IsRunning || miner.SuspendedByWatcher);
             Miner bestMiner = bestRunningMiner ?? ReferencedMiners.Keys.First();
 
             foreach (Miner miner in ReferencedMiners.Keys)
@@ -129,7 +130,8 @@ namespace BtMinersInTray
                 }
                 String msg = String.Format("Profitability in group {0} has changed. Switching to miner '{1}'.", Id, bestMiner.Id);
                 AsyncWriter.WriteTextAsync(msg, Prefix, EntryType.Internal);
-                // Stopping before starting keeps two members from running together.
+                // Stopping before starting keeps two members from running together; a suspended
+                // member is only released from its suspension.
                 bestRunningMiner.Stop(false, false);
             }
 

@@ -84,7 +84,7 @@ namespace BtMinersInTray
                 while (returnedPoint.Y != pt.Y)
                 {
                     if (returnedPoint.Y > pt.Y)
-                        scrollPoint.Y -= ((returnedPoint.Y - pt.Y) / 2) - 1;
+                        scrollPoint.Y -= ((returnedPoint.Y - pt.Y) / 2) + 1;
                     else if (returnedPoint.Y < pt.Y)
                         scrollPoint.Y += ((pt.Y - returnedPoint.Y) / 2) + 1;
 

@@ -20,9 +20,14 @@ namespace BtMinersInTray.Tests
         {
             var writer = new TestWriter();
             Miner miner = NewMiner(writer, "3.5 k");
+            System.GC.Collect();
+            System.GC.WaitForPendingFinalizers();
+            int openBefore = Directory.GetFileSystemEntries("/proc/self/fd").Length;
 
             miner.Start();
             Assert.True(miner.IsRunning);
+            // Only the two read ends stay open here; the miner's pipe ends are closed on start.
+            Assert.True(Directory.GetFileSystemEntries("/proc/self/fd").Length - openBefore <= 2);
             Assert.True(TestWriter.WaitFor(() => writer.Has("speed 3.5 kH/s", EntryType.StdOut)));
             Assert.True(writer.Has("Miner started at 3.5 kH/s", EntryType.StdErr));
 

@@ -77,6 +77,13 @@ namespace BtMinersInTray.Tests
                 Assert.True(miners["doge"].IsRunning);
                 Assert.False(miners["ltc"].IsRunning);
                 Assert.True(writer.Has("Profitability in group 1 has changed. Switching to miner 'doge'."));
+
+                // A member suspended by a watcher is switched away from too, and stays stopped.
+                miners["doge"].Stop(true, false);
+                server.Coins = Coin("LTC", 3.0) + Coin("DOGE", 2.0);
+                accessor.Refresh();
+                Assert.True(miners["ltc"].IsRunning);
+                Assert.False(miners["doge"].SuspendedByWatcher);
                 group.StopGroup();
                 Assert.False(group.IsActive);
             }

@@ -86,7 +86,7 @@ namespace BtMinersInTray.Watchers
             }
 
             // from time is later than to time, so the timeframe goes across midnight ( time from 23h to 1h)
-            return current >= FromTime && current <= BeforeMidnight || current >= AtMidnight && current < ToTime;
+            return current >= FromTime && current <= BeforeMidnight || current >= AtMidnight && current <= ToTime;
         }
 
         public override ActionType CheckConditionForAction()

@@ -1,17 +1,19 @@
 /*
  * Stand-in for the kernel32 and user32 functions that NativeMethods declares, for running the
- * program under Mono on POSIX. Pipes are file descriptors, a process handle points at a record
- * kept here, CreateProcess is fork/exec through /bin/sh with the STARTUPINFO handles as the
- * child's standard streams and the child in a process group of its own, a thread reaps each
- * child and keeps its exit code, Ctrl+C is SIGINT to the child's group and the last input time is
- * the X server's idle time. Windows messages are not taken by Mono's windows: SendMessage
- * returns 0.
+ * program under Mono on POSIX. Pipes are file descriptors made and opened again by Mono's own
+ * System.IO.MonoIO (through its embedding API), so that SafeFileHandle.Close closes them. A
+ * process handle points at a record kept here until CloseHandle, CreateProcess is fork/exec
+ * through /bin/sh with the STARTUPINFO handles as the child's standard streams and the child in a
+ * process group of its own, a thread reaps each child and keeps its exit code, Ctrl+C is SIGINT to
+ * the child's group and the last input time is the X server's idle time. Windows messages are not
+ * taken by Mono's windows: SendMessage returns 0.
  */
 #define _GNU_SOURCE
 #include <errno.h>
 #include <fcntl.h>
 #include <pthread.h>
 #include <signal.h>
+#include <stdio.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -49,7 +51,7 @@ typedef struct
 typedef struct child
 {
     pid_t pid;
-    int exited;
+    int exited, closed;
     uint32_t exitCode;
     struct child *next;
 } child_t;
@@ -57,6 +59,39 @@ typedef struct child
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t exited = PTHREAD_COND_INITIALIZER;
 static child_t *children, *attached;
+
+/* Mono's embedding API, found in the mono executable that loads this library. */
+extern void *mono_get_corlib(void) __attribute__((weak));
+extern void *mono_domain_get(void) __attribute__((weak));
+extern void *mono_class_from_name(void *image, const char *space, const char *name) __attribute__((weak));
+extern void *mono_method_desc_new(const char *name, int includeNamespace) __attribute__((weak));
+extern void *mono_method_desc_search_in_class(void *desc, void *klass) __attribute__((weak));
+extern void mono_method_desc_free(void *desc) __attribute__((weak));
+extern void *mono_runtime_invoke(void *method, void *object, void **params, void **exception) __attribute__((weak));
+extern void *mono_string_new(void *domain, const char *text) __attribute__((weak));
+extern void *mono_object_unbox(void *object) __attribute__((weak));
+
+/* Calls the static method of System.IO.MonoIO that the signature names and returns its result. */
+static void *mono_io(const char *signature, void **params)
+{
+    void *desc = mono_method_desc_new(signature, 1);
+    void *monoIO = mono_class_from_name(mono_get_corlib(), "System.IO", "MonoIO");
+    void *result = mono_runtime_invoke(mono_method_desc_search_in_class(desc, monoIO), NULL, params, NULL);
+    mono_method_desc_free(desc);
+    return result;
+}
+
+/* Frees a record once its child has been reaped and its handle closed; called under the lock. */
+static void release(child_t *child)
+{
+    child_t **link = &children;
+    if (!child->exited || !child->closed)
+        return;
+    while (*link != child)
+        link = &(*link)->next;
+    *link = child->next;
+    free(child);
+}
 
 static void *reap(void *arg)
 {
@@ -68,18 +103,17 @@ static void *reap(void *arg)
     child->exitCode = WIFEXITED(status) ? (uint32_t)WEXITSTATUS(status) : 128 + (uint32_t)WTERMSIG(status);
     child->exited = 1;
     pthread_cond_broadcast(&exited);
+    release(child);
     pthread_mutex_unlock(&lock);
     return NULL;
 }
 
 int CreatePipe(intptr_t *readPipe, intptr_t *writePipe, void *attributes, uint32_t size)
 {
-    int fds[2];
-    if (pipe(fds) != 0)
-        return 0;
-    *readPipe = fds[0];
-    *writePipe = fds[1];
-    return 1;
+    int32_t error;
+    void *params[] = {readPipe, writePipe, &error};
+    mono_io(":CreatePipe(intptr&,intptr&,System.IO.MonoIOError&)", params);
+    return error == 0;
 }
 
 intptr_t GetCurrentProcess(void)
@@ -87,14 +121,19 @@ intptr_t GetCurrentProcess(void)
     return -1;
 }
 
+/* The copy is the same pipe end opened again through /proc, as a descriptor of Mono's own. */
 int DuplicateHandle(intptr_t sourceProcess, intptr_t source, intptr_t targetProcess, intptr_t *target,
                     uint32_t access, int inherit, uint32_t options)
 {
-    int fd = fcntl((int)source, inherit ? F_DUPFD : F_DUPFD_CLOEXEC, 3);
-    if (fd < 0)
-        return 0;
-    *target = fd;
-    return 1;
+    char path[32];
+    int32_t mode = 3, share = 3, fileOptions = 0, error; /* FileMode.Open, FileShare.ReadWrite */
+    int32_t fileAccess = (fcntl((int)source, F_GETFL) & O_ACCMODE) == O_RDONLY ? 1 : 2;
+    snprintf(path, sizeof path, "/proc/self/fd/%d", (int)source);
+    void *params[] = {mono_string_new(mono_domain_get(), path), &mode, &fileAccess, &share, &fileOptions, &error};
+    *target = *(intptr_t *)mono_object_unbox(mono_io(
+        ":Open(string,System.IO.FileMode,System.IO.FileAccess,System.IO.FileShare,System.IO.FileOptions,System.IO.MonoIOError&)",
+        params));
+    return error == 0;
 }
 
 intptr_t GetStdHandle(int which)
@@ -153,6 +192,22 @@ int CreateProcess(const char *application, const char *commandLine, void *proces
     info->dwProcessId = pid;
     info->dwThreadId = 0;
     return 1;
+}
+
+/* Only process and thread handles come here; the thread handle is 0 and is not kept. */
+int CloseHandle(intptr_t handle)
+{
+    child_t *child;
+    pthread_mutex_lock(&lock);
+    for (child = children; child != NULL && child != (child_t *)handle; child = child->next)
+        ;
+    if (child != NULL)
+    {
+        child->closed = 1;
+        release(child);
+    }
+    pthread_mutex_unlock(&lock);
+    return child != NULL;
 }
 
 int GetExitCodeProcess(intptr_t process, uint32_t *exitCode)
