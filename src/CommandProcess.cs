@@ -355,15 +355,11 @@ namespace BtMinersInTray
                 throw new Win32Exception(errorCode);
             }
 
-            // A program that has already ended can no longer be looked up; the start then fails.
             try
             {
                 EncapsulatedProcess = Process.GetProcessById(processInfo.dwProcessId);
             }
-            catch (ArgumentException)
-            {
-                EncapsulatedProcess = null;
-            }
+            catch (ArgumentException) { /* the program has already ended, so the start fails */ }
 
             return (EncapsulatedProcess != null);
         }
