@@ -3,7 +3,7 @@ using System.Diagnostics;
 
 namespace BtMinersInTray
 {
-    public delegate void MinesStateChangeHandler(Miner sender, Watchers.MinerStateEventArgs e);
+    public delegate void MinerStateChangeHandler(Miner sender, Watchers.MinerStateEventArgs e);
 
     public delegate void KeepAliveHitHandler(Miner sender, KeepAliveHitEventArgs e);
 
