@@ -97,7 +97,7 @@ namespace BtMinersInTray
 
         public void Kill()
         {
-            (EncapsulatedProcess).Kill();
+            EncapsulatedProcess.Kill();
         }
 
         public int Id { get { return _id; } }
@@ -116,7 +116,7 @@ namespace BtMinersInTray
                 {
                     if (EncapsulatedProcess != null)
                     {
-                        _exited = (EncapsulatedProcess).HasExited;
+                        _exited = EncapsulatedProcess.HasExited;
                     }
 
                     if (_exited && _handle != IntPtr.Zero)
@@ -130,20 +130,20 @@ namespace BtMinersInTray
 
         public ProcessPriorityClass PriorityClass
         {
-            get { return (EncapsulatedProcess).PriorityClass; }
-            set { (EncapsulatedProcess).PriorityClass = value; }
+            get { return EncapsulatedProcess.PriorityClass; }
+            set { EncapsulatedProcess.PriorityClass = value; }
         }
 
         public IntPtr ProcessorAffinity
         {
-            get { return (EncapsulatedProcess).ProcessorAffinity; }
-            set { (EncapsulatedProcess).ProcessorAffinity = value; }
+            get { return EncapsulatedProcess.ProcessorAffinity; }
+            set { EncapsulatedProcess.ProcessorAffinity = value; }
         }
-        public void WaitForExit() { (EncapsulatedProcess).WaitForExit(); }
+        public void WaitForExit() { EncapsulatedProcess.WaitForExit(); }
 
         public bool WaitForExit(int milliseconds)
         {
-            return (EncapsulatedProcess).WaitForExit(milliseconds);
+            return EncapsulatedProcess.WaitForExit(milliseconds);
         }
 
         /// <summary>
@@ -158,7 +158,7 @@ namespace BtMinersInTray
 
                     if (EncapsulatedProcess != null)
                     {
-                        (EncapsulatedProcess).Dispose();
+                        EncapsulatedProcess.Dispose();
                     }
 
                     if (StdOutReader != null)
@@ -317,14 +317,14 @@ namespace BtMinersInTray
                 if (workingDirectory == string.Empty)
                     workingDirectory = Environment.CurrentDirectory;
 
-                NativeMethods.SECURITY_ATTRIBUTES unused1 = new NativeMethods.SECURITY_ATTRIBUTES();
-                NativeMethods.SECURITY_ATTRIBUTES unused2 = new NativeMethods.SECURITY_ATTRIBUTES();
+                NativeMethods.SECURITY_ATTRIBUTES processAttributes = new NativeMethods.SECURITY_ATTRIBUTES();
+                NativeMethods.SECURITY_ATTRIBUTES threadAttributes = new NativeMethods.SECURITY_ATTRIBUTES();
 
                 RuntimeHelpers.PrepareConstrainedRegions();
                 {
                     // Inheritance must be true so the child receives its pipe ends. A zero
                     // environment pointer makes the child inherit this process's environment.
-                    retVal = NativeMethods.CreateProcess(null, commandLine, ref unused1, ref unused2, true, createProcessFlags,
+                    retVal = NativeMethods.CreateProcess(null, commandLine, ref processAttributes, ref threadAttributes, true, createProcessFlags,
                        environmentPtr, workingDirectory, ref startupInfo, out processInfo);
 
                     // The last error is read straight away, before any other call can overwrite
