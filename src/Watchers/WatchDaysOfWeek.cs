@@ -65,13 +65,13 @@ namespace BtMinersInTray.Watchers
                 return;
             }
 
-            foreach (var day in conditions)
+            foreach (XmlElement day in conditions)
             {
                 // Element names are matched on their first three letters, so "monday" and "Mon"
                 // both map to Monday.
-                if ((day as XmlElement).Name.Length >= 3)
+                if (day.Name.Length >= 3)
                     {
-                        string weekday = ((XmlElement) day).Name.ToLowerInvariant().Substring(0, 3);
+                        string weekday = day.Name.ToLowerInvariant().Substring(0, 3);
                         // Only the first entry for a weekday is kept; later duplicates are ignored
                         // silently.
                         if (dayMap.ContainsKey(weekday) &&
@@ -81,17 +81,12 @@ namespace BtMinersInTray.Watchers
                             TimeSpan from = TimeSpan.Parse("00:00:00"), to = TimeSpan.Parse("23:59:59.9999999");
                             // A day element with any child node, including plain text, must supply
                             // both from and to.
-                            if (((XmlElement) day).HasChildNodes)
+                            if (day.HasChildNodes)
                             {
                                 // get from to time
-                                var fromNode =
-                                    ((XmlElement) day).SelectSingleNode("from")
-                                        as XmlElement;
-                                var toNode =
-                                    ((XmlElement) day).SelectSingleNode("to")
-                                        as XmlElement;
-                                if (fromNode == null || !TimeSpan.TryParse(fromNode.InnerTextWithVars(variables), out from)
-                                    )
+                                var fromNode = day.SelectSingleNode("from") as XmlElement;
+                                var toNode = day.SelectSingleNode("to") as XmlElement;
+                                if (fromNode == null || !TimeSpan.TryParse(fromNode.InnerTextWithVars(variables), out from))
                                 {
                                     IsValid = false;
                                     return;
