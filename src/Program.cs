@@ -1,5 +1,4 @@
 using System;
-using System.Net.NetworkInformation;
 using System.Threading;
 using System.Windows.Forms;
 using BtMinersInTray.NamedPipes;
@@ -21,7 +20,7 @@ namespace BtMinersInTray
                 // touching any miner.
                 if (!createdNew)
                 {
-                    // send message to already running instance to ope gui
+                    // send message to already running instance to open gui
                     NamedPipeListener<InternalEvents>.SendMessage(InternalEvents.OpenGUI);
                     MessageBox.Show(Properties.Resources.ApplicationName + @" is already running.", Properties.Resources.ApplicationName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;

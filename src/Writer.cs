@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Runtime;
 using System.Windows.Forms;
 using System.Diagnostics;
 
@@ -84,7 +83,7 @@ namespace BtMinersInTray
         public void FlushWriter()
         {
             var writeEntries =
-                new System.Action(
+                new Action(
                     () =>
                         {
                             // This count is read outside the lock, so the value may be stale; a
@@ -126,8 +125,7 @@ namespace BtMinersInTray
                             {
                                 // scroll down
                                 var wParam = new IntPtr(7); // SB_BOTTOM = 7;
-                                var lParam = (IntPtr)0;
-                                NativeMethods.SendMessage(OutputBox.Handle, WM_VSCROLL, wParam, lParam);
+                                NativeMethods.SendMessage(OutputBox.Handle, WM_VSCROLL, wParam, IntPtr.Zero);
                             }
                         });
 

@@ -65,7 +65,7 @@ namespace BtMinersInTray.Watchers
 
         /// <summary>
         /// Reset the state of a watcher.
-        /// Called by a miner that stoped or restarted and needs a fresh state from this watcher, as if just initialized.
+        /// Called by a miner that stopped or restarted and needs a fresh state from this watcher, as if just initialized.
         /// </summary>
         void Reset();
     }

@@ -59,7 +59,7 @@ namespace BtMinersInTray.Watchers
 
         public override ActionType CheckConditionForAction()
         {
-            return this.CheckCondition(CheckActivityDetectedFromSystem);
+            return CheckCondition(CheckActivityDetectedFromSystem);
         }
 
         public override string ToString()
