@@ -80,7 +80,7 @@ namespace BtMinersInTray
                 NativeMethods.SendMessage(Handle, NativeMethods.EM_SETSCROLLPOS, 0, ref scrollPoint);
                 NativeMethods.SendMessage(Handle, NativeMethods.EM_GETSCROLLPOS, 0, ref returnedPoint);
 
-                int err = 0;
+                int attempts = 0;
                 while (returnedPoint.Y != pt.Y)
                 {
                     if (returnedPoint.Y > pt.Y)
@@ -90,9 +90,9 @@ namespace BtMinersInTray
 
                     NativeMethods.SendMessage(Handle, NativeMethods.EM_SETSCROLLPOS, 0, ref scrollPoint);
                     NativeMethods.SendMessage(Handle, NativeMethods.EM_GETSCROLLPOS, 0, ref returnedPoint);
-                    err++;
+                    attempts++;
 
-                    if (err >= 100 || returnedPoint.Y == pt.Y)
+                    if (attempts >= 100 || returnedPoint.Y == pt.Y)
                     {
                         _Yfactor = (scrollPoint.Y / (double)pt.Y);
                         break;           
