@@ -109,8 +109,8 @@ namespace BtMinersInTray
             // A member suspended by a watcher counts as running, so that it is not left to resume
             // beside the one started here. SingleOrDefault throws if more than one member matches,
             // so the group relies on at most one at a time.
-            Miner bestRunningMiner = ReferencedMiners.Keys.SingleOrDefault(miner => miner.IsRunning || miner.SuspendedByWatcher);
-            Miner bestMiner = bestRunningMiner ?? ReferencedMiners.Keys.First();
+            Miner runningMiner = ReferencedMiners.Keys.SingleOrDefault(miner => miner.IsRunning || miner.SuspendedByWatcher);
+            Miner bestMiner = runningMiner ?? ReferencedMiners.Keys.First();
 
             foreach (Miner miner in ReferencedMiners.Keys)
             {
@@ -120,11 +120,11 @@ namespace BtMinersInTray
                     bestMiner = miner;
             }
 
-            if (bestRunningMiner != null)
+            if (runningMiner != null)
             {
-                if (bestMiner == bestRunningMiner)
+                if (bestMiner == runningMiner)
                 {
-                    String message = String.Format("Profitability in group {0} has not changed. Continuing to run miner '{1}'.", Id, bestRunningMiner.Id);
+                    String message = String.Format("Profitability in group {0} has not changed. Continuing to run miner '{1}'.", Id, runningMiner.Id);
                     AsyncWriter.WriteTextAsync(message, Prefix, EntryType.Internal);
                     return;
                 }
@@ -132,7 +132,7 @@ namespace BtMinersInTray
                 AsyncWriter.WriteTextAsync(msg, Prefix, EntryType.Internal);
                 // Stopping before starting keeps two members from running together; a suspended
                 // member is only released from its suspension.
-                bestRunningMiner.Stop(false, false);
+                runningMiner.Stop(false, false);
             }
 
             bestMiner.Start();
@@ -147,9 +147,9 @@ namespace BtMinersInTray
         {
             // Counts watcher-suspended miners too, so a suspended member is also stopped. Throws
             // if more than one member matches.
-            Miner bestRunningMiner = ReferencedMiners.Keys.SingleOrDefault(miner => miner.IsRunning || miner.SuspendedByWatcher);
-            if (bestRunningMiner != null)
-                bestRunningMiner.Stop(false, true);
+            Miner runningMiner = ReferencedMiners.Keys.SingleOrDefault(miner => miner.IsRunning || miner.SuspendedByWatcher);
+            if (runningMiner != null)
+                runningMiner.Stop(false, true);
         }
 
         public void Dispose()
